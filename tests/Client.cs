@@ -17,6 +17,15 @@ sealed class Client : IDisposable {
                 script.WaitForExit();
     }
 
+    /// <summary>The uninstaller that the built program embeds.</summary>
+    internal static byte[] Uninstaller() {
+        using (Stream stream = typeof(Phoenix).Assembly.GetManifestResourceStream("CordPlus.Remove"))
+        using (MemoryStream copy = new MemoryStream()) {
+            stream.CopyTo(copy);
+            return copy.ToArray();
+        }
+    }
+
     public void Dispose() {
         Phoenix.Close();
         Directory.Delete(Folder, true);

@@ -64,16 +64,10 @@ public class PhoenixTests {
     public void UninstallerIsWrittenAndCleanedUp() {
         using (Client client = new Client(false)) {
             Phoenix p = client.Phoenix;
-            byte[] uninstaller;
-            using (Stream stream = typeof(Phoenix).Assembly.GetManifestResourceStream("CordPlus.Remove"))
-            using (MemoryStream copy = new MemoryStream()) {
-                stream.CopyTo(copy);
-                uninstaller = copy.ToArray();
-            }
             p.PrepareRemoval();
             File.WriteAllText(p.Removal, "old");
             p.PrepareRemoval();
-            Assert.Equal(uninstaller, File.ReadAllBytes(p.Removal));
+            Assert.Equal(Client.Uninstaller(), File.ReadAllBytes(p.Removal));
             Assert.Single(Directory.GetFiles(p.Data));
 
             string other = Path.Combine(p.Data, "Update-old.exe");

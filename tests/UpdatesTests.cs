@@ -21,13 +21,7 @@ public class UpdatesTests {
     public void ReleaseChecksAcceptOnlyThisCompleteRelease() {
         Updates.Verify(File.ReadAllBytes(Program));
         Updates.CheckVersion(Program, Phoenix.VersionNumber);
-        byte[] uninstaller;
-        using (Stream stream = typeof(Phoenix).Assembly.GetManifestResourceStream("CordPlus.Remove"))
-        using (MemoryStream copy = new MemoryStream()) {
-            stream.CopyTo(copy);
-            uninstaller = copy.ToArray();
-        }
-        Assert.Throws<IOException>(() => Updates.Verify(uninstaller));
+        Assert.Throws<IOException>(() => Updates.Verify(Client.Uninstaller()));
         Assert.Throws<IOException>(() => Updates.Verify(new byte[] { 77, 90, 0, 1 }));
         Assert.Throws<IOException>(() => Updates.CheckVersion(Program, new Version(1, 0, 1, 0)));
     }

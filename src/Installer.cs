@@ -289,7 +289,7 @@ sealed class Installer : Window {
 		} catch (Exception error) { message += "\n" + error.Message; }
 		// A pending restart can still count as success: the app must be running before and after
 		// an inspection that returns the expected fingerprint.
-		if (restarting) try { string expected = install ? "0b08e2ff8711b441900f16631dd5bb2f207982e7e32d9e88552e7208436b6e08" : "fac6bd3e5632a0a7f4cd810a9b1db23590eda81123a78bdd0446c4794746d1bc"; if (await Task.Run(()=>phoenix.Running() && phoenix.Inspect() == expected && phoenix.Running())) { FinishSuccess(selected); return; } } catch (Exception error) { message = error.Message; }
+		if (restarting) try { string expected = install ? "0b08e2ff8711b441900f16631dd5bb2f207982e7e32d9e88552e7208436b6e08" : "fac6bd3e5632a0a7f4cd810a9b1db23590eda81123a78bdd0446c4794746d1bc"; if (await Task.Run(()=>phoenix.Running() && phoenix.Inspect() == expected && phoenix.Running())) { FinishSuccess(selected); return; } } catch (Exception error) { message += "\n" + error.Message; }
 		Finish("Check your installation", message);
 	}
 	internal void StartMotion() {

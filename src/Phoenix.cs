@@ -150,26 +150,32 @@ sealed class Phoenix {
     }
 
     internal void PrepareRemoval() {
+        using (Stream source = typeof(Phoenix).Assembly.GetManifestResourceStream("CordPlus.Remove")!) {
+            if (source == null)
+                throw new IOException("The CordPlus uninstaller is missing.");
+            Write(source, Removal);
+        }
+    }
+
+    /// <summary>Writes a stream to a file in Data, such as the uninstaller or an updater.</summary>
+    internal void Write(Stream source, string path) {
         Directory.CreateDirectory(Data);
         Regular(Data);
-        // The uninstaller is written to a random name in the same folder and then renamed, so
-        // Removal never holds a partial file; CreateNew refuses to overwrite.
+        // The file is written to a random name in the same folder and then renamed, so path
+        // never holds a partial file; CreateNew refuses to overwrite.
         string temp = Path.Combine(Data, Guid.NewGuid().ToString("N") + ".tmp");
         try {
-            using (Stream source = typeof(Phoenix).Assembly.GetManifestResourceStream("CordPlus.Remove")!)
             using (FileStream target = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
-                if (source == null)
-                    throw new IOException("The CordPlus uninstaller is missing.");
                 source.CopyTo(target);
                 // Flushing to disk comes before the rename, so the renamed file holds the complete
                 // copy.
                 target.Flush(true);
             }
-            if (File.Exists(Removal)) {
-                Regular(Removal);
-                File.Replace(temp, Removal, null);
+            if (File.Exists(path)) {
+                Regular(path);
+                File.Replace(temp, path, null);
             } else {
-                File.Move(temp, Removal);
+                File.Move(temp, path);
             }
         } finally {
             // The temp file remains only if the copy or rename failed.

@@ -18,27 +18,8 @@ namespace CordPlus {
             string updater = phoenix.Updater(Phoenix.VersionNumber);
             if (string.Equals(Path.GetFullPath(location), updater, StringComparison.OrdinalIgnoreCase))
                 return;
-            Directory.CreateDirectory(phoenix.Data);
-            Phoenix.Regular(phoenix.Data);
-            // Written to a random name and renamed, as PrepareRemoval does, so the updater is never
-            // a partial file.
-            string temp = Path.Combine(phoenix.Data, Guid.NewGuid().ToString("N") + ".tmp");
-            try {
-                using (FileStream source = File.OpenRead(location))
-                using (FileStream target = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
-                    source.CopyTo(target);
-                    target.Flush(true);
-                }
-                if (File.Exists(updater)) {
-                    Phoenix.Regular(updater);
-                    File.Replace(temp, updater, null);
-                } else {
-                    File.Move(temp, updater);
-                }
-            } finally {
-                if (File.Exists(temp))
-                    File.Delete(temp);
-            }
+            using (FileStream source = File.OpenRead(location))
+                phoenix.Write(source, updater);
         }
 
         /// <summary>Refuses anything but a complete CordPlus release, one that embeds the uninstaller.</summary>

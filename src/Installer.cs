@@ -262,8 +262,7 @@ sealed class Installer : Window {
 			if (install) phoenix.CleanUpdates(phoenix.Updater(Phoenix.VersionNumber));
 			FinishSuccess(selected);
 		} catch (Exception error) {
-			string message = error.Message;
-			await HandleFailure(selected, closed, changed, restarting, message);
+			await HandleFailure(selected, closed, changed, restarting, error.Message);
 		}
 	}
 	async Task HandleFailure(Operation selected, bool closed, bool changed, bool restarting, string message) {
@@ -274,8 +273,7 @@ sealed class Installer : Window {
 				if (changed && install) {
 					// When Installed reports true after a change, the change is reversed with
 					// Change(false), whose callback refuses if the app started meanwhile.
-					bool original = await Task.Run(() => phoenix.Installed());
-					if (original) {
+					if (await Task.Run(() => phoenix.Installed())) {
 						Wait("Restoring Discord");
 						await Task.Run(() => phoenix.Change(false, () => { if (phoenix.Running()) throw new IOException("Discord is already running."); }, false));
 						restarting = false;

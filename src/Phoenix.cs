@@ -150,7 +150,7 @@ sealed class Phoenix {
     }
 
     internal void PrepareRemoval() {
-        using (Stream source = typeof(Phoenix).Assembly.GetManifestResourceStream("CordPlus.Remove")!) {
+        using (Stream? source = typeof(Phoenix).Assembly.GetManifestResourceStream("CordPlus.Remove")) {
             if (source == null)
                 throw new IOException("The CordPlus uninstaller is missing.");
             Write(source, Removal);
